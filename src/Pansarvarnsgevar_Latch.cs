@@ -193,7 +193,7 @@ public class Pansarvarnsgevar_Latch : FVRInteractiveObject
         if (DebugLatch) Debug.Log("[Pansarvarnsgevar_Latch] EndInteraction snapped to " + m_tarRot);
     }
 
-    protected void FVRUpdate()
+    public override void FVRUpdate()
     {
         base.FVRUpdate();
 
@@ -243,12 +243,14 @@ public class Pansarvarnsgevar_Latch : FVRInteractiveObject
                 {
                     if (AudEvent_Open != null)
                     {
+                        SM.PlayGenericSound(AudEvent_Open, transform.position);
                     }
                 }
                 else if (m_state == State.Closed)
                 {
                     if (AudEvent_Close != null)
                     {
+                        SM.PlayGenericSound(AudEvent_Close, transform.position);
                     }
                 }
             }

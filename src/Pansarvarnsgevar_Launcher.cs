@@ -1,8 +1,9 @@
 /*
  * Makes the anti-tank rifle's chamber part of the base firearm, sets the rigidbody's centre of
- * mass from COM, and poses the trigger and safety lever by hand each frame. Awake resolves both
- * visuals, either by a name hint or by moving to a child that has a renderer, records their base
- * local pose, and turns off any enabled Animator above them. FVRUpdate opens the chamber only
+ * mass from COM, and poses the trigger and safety lever by hand each frame. UpdateInteraction
+ * reads the holding hand: it toggles the safety and fires the chamber once per trigger pull.
+ * Awake resolves both visuals, either by a name hint or by moving to a child that has a renderer,
+ * records their base local pose, and turns off any enabled Animator above them. FVRUpdate opens the chamber only
  * while TailLatch is open and writes the trigger and safety values through ApplyAnimatedAxis.
  * LateUpdate writes the rotations again and starts a coroutine that checks them at the end of the
  * frame. Every written value replaces one axis of the stored base pose rather than adding to it,
@@ -167,7 +168,7 @@ public class Pansarvarnsgevar_Launcher : FVRFireArm
 		return null;
 	}
 
-	protected void FVRUpdate()
+	public override void FVRUpdate()
 	{
 		base.FVRUpdate();
 
@@ -198,6 +199,42 @@ public class Pansarvarnsgevar_Launcher : FVRFireArm
 		if (DebugSafetyAnim)
 		{
 			Debug.Log($"[Pansarvarnsgevar_Launcher] SafetyAnim applied - value={safetyVal} SafetyOn={SafetyOn} target={stTarget.name}");
+		}
+	}
+
+	public override void UpdateInteraction(FVRViveHand hand)
+	{
+		base.UpdateInteraction(hand);
+
+		// The safety toggles on B/Y in streamlined mode; otherwise a touchpad press must lie beyond
+		// 0.2 from the centre and within 45 degrees of straight left.
+		Vector2 touch = hand.Input.TouchpadAxes;
+		bool safetyPressed = hand.IsInStreamlinedMode
+			? hand.Input.BYButtonDown
+			: hand.Input.TouchpadDown && touch.magnitude > 0.2f && Vector2.Angle(touch, Vector2.left) <= 45f;
+		if (safetyPressed)
+		{
+			SafetyOn = !SafetyOn;
+			if (DebugSafetyInput) Debug.Log($"[Pansarvarnsgevar_Launcher] Safety toggled - SafetyOn={SafetyOn}");
+		}
+
+		m_triggerFloat = hand.Input.TriggerFloat;
+		// The trigger re-arms at or below TriggerResetThreshold, so holding it past the firing
+		// threshold gives one shot.
+		if (m_triggerFloat <= TriggerResetThreshold)
+		{
+			m_hasTriggerReset = true;
+		}
+		if (m_triggerFloat >= TriggerFiringThreshold && m_hasTriggerReset && !SafetyOn)
+		{
+			m_hasTriggerReset = false;
+			if (DebugTriggerInput) Debug.Log($"[Pansarvarnsgevar_Launcher] Trigger pulled - m_triggerFloat={m_triggerFloat} ChamberFull={Chamber.IsFull}");
+			// The back sound plays only when the chamber held a live round.
+			if (Chamber.Fire())
+			{
+				Fire(Chamber, GetMuzzle(), true, 1f);
+				PlayAudioAsHandling(AudEvent_BackSound, base.transform.position);
+			}
 		}
 	}
 

@@ -134,7 +134,7 @@ public class Pansarvarnsgevar_ShellEject : FVRInteractiveObject
 		m_timeHeld = 0f;
 	}
 
-	protected void FVRUpdate()
+	public override void FVRUpdate()
 	{
 		base.FVRUpdate();
 		m_timeHeld += Time.deltaTime;
