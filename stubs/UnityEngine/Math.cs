@@ -213,27 +213,31 @@ namespace UnityEngine
         {
             get
             {
-                float m02 = 2f * (x * z + w * y);
-                float m12 = 2f * (y * z - w * x);
-                float m22 = 1f - 2f * (x * x + y * y);
-                float m10 = 2f * (x * y + w * z);
-                float m11 = 1f - 2f * (x * x + z * z);
-                float m00 = 1f - 2f * (y * y + z * z);
-                float m20 = 2f * (x * z - w * y);
-                float ex = (float)Math.Asin(Mathf.Clamp(-m12, -1f, 1f));
-                float ey;
-                float ez;
-                if (Math.Cos(ex) > 1e-4)
+                double qx = x, qy = y, qz = z, qw = w;
+                double m02 = 2.0 * (qx * qz + qw * qy);
+                double m12 = 2.0 * (qy * qz - qw * qx);
+                double m22 = 1.0 - 2.0 * (qx * qx + qy * qy);
+                double m10 = 2.0 * (qx * qy + qw * qz);
+                double m11 = 1.0 - 2.0 * (qx * qx + qz * qz);
+                double m00 = 1.0 - 2.0 * (qy * qy + qz * qz);
+                double m20 = 2.0 * (qx * qz - qw * qy);
+                double ex = Math.Asin(Math.Max(-1.0, Math.Min(1.0, -m12)));
+                double ey;
+                double ez;
+                if (Math.Abs(m12) < 0.999999)
                 {
-                    ey = (float)Math.Atan2(m02, m22);
-                    ez = (float)Math.Atan2(m10, m11);
+                    ey = Math.Atan2(m02, m22);
+                    ez = Math.Atan2(m10, m11);
                 }
                 else
                 {
-                    ey = (float)Math.Atan2(-m20, m00);
-                    ez = 0f;
+                    // Pitched straight up or down: the Y and Z turns share one axis, so all of it
+                    // goes to Y.
+                    ex = m12 < 0.0 ? Math.PI / 2.0 : -Math.PI / 2.0;
+                    ey = Math.Atan2(-m20, m00);
+                    ez = 0.0;
                 }
-                return new Vector3(Wrap(ex * Mathf.Rad2Deg), Wrap(ey * Mathf.Rad2Deg), Wrap(ez * Mathf.Rad2Deg));
+                return new Vector3(Wrap((float)(ex * Mathf.Rad2Deg)), Wrap((float)(ey * Mathf.Rad2Deg)), Wrap((float)(ez * Mathf.Rad2Deg)));
             }
         }
 
