@@ -1,0 +1,240 @@
+using System;
+using FistVR;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+public class WeaponPartTests : HostTest
+{
+    /// <summary>
+    /// A rifle the game reports not interactable while Locked is set.
+    /// </summary>
+    private class LockableRifle : FVRFireArm
+    {
+        public bool Locked;
+
+        public override bool IsInteractable()
+        {
+            return !Locked;
+        }
+    }
+
+    private static void AssertPose(Transform expected, Transform actual)
+    {
+        Assert.True(expected.position == actual.position, actual.position + " != " + expected.position);
+        Assert.Equal(0f, Quaternion.Angle(expected.rotation, actual.rotation), 1);
+    }
+
+    private static float AngleZ(Transform t)
+    {
+        return t.localEulerAngles.z;
+    }
+
+    [Fact]
+    public void AltGripRearPoseFollowsRearPosePointWhileHeld()
+    {
+        GameObject gun = Obj("Gun");
+        FVRPhysicalObject primary = gun.AddComponent<FVRPhysicalObject>();
+        Transform rear = Obj("RearPose", gun, new Vector3(0f, 0.05f, -0.3f)).transform;
+        rear.localRotation = Quaternion.Euler(10f, 20f, 0f);
+        GameObject gripGo = Obj("Grip", gun, new Vector3(0f, 0f, -0.2f));
+        AltGrip_Rear grip = gripGo.AddComponent<AltGrip_Rear>();
+        grip.PrimaryObject = primary;
+        grip.PoseOverride = Obj("Pose", gripGo).transform;
+        grip.RearPosePoint = rear;
+        gun.SetActive(true);
+        Step();
+        Assert.False(rear.position == grip.PoseOverride.position);
+
+        Grab(grip, Hand1);
+        Step();
+        AssertPose(rear, grip.PoseOverride);
+
+        rear.localPosition = new Vector3(0f, 0.1f, -0.4f);
+        rear.localRotation = Quaternion.Euler(0f, 0f, 30f);
+        Step();
+        AssertPose(rear, grip.PoseOverride);
+    }
+
+    [Fact]
+    public void FireSelectorTogglesOnLeftPressOrByWhileTheParentIsHeld()
+    {
+        GameObject root = Obj("Gun");
+        FVRPhysicalObject gun = root.AddComponent<FVRPhysicalObject>();
+        Transform part = Obj("Selector", root).transform;
+        part.localRotation = Quaternion.Euler(0f, 0f, 30f);
+        FireAttachableFireSelector selector = part.gameObject.AddComponent<FireAttachableFireSelector>();
+        Quaternion off = part.localRotation;
+        Quaternion on = off * Quaternion.Euler(selector.onRotation);
+        root.SetActive(true);
+        Step();
+
+        Touchpad(Hand0, -0.5f, 0.3f);
+        Grab(gun, Hand0);
+        Step();
+        Assert.Equal(0f, Quaternion.Angle(off, part.localRotation), 1);
+
+        Touchpad(Hand0, 0.5f, 0.5f);
+        Touchpad(Hand0, -0.15f, 0f);
+        Assert.Equal(0f, Quaternion.Angle(off, part.localRotation), 1);
+        Touchpad(Hand0, -0.5f, 0.3f);
+        Assert.Equal(0f, Quaternion.Angle(on, part.localRotation), 1);
+
+        Hand0.IsInStreamlinedMode = true;
+        Hand0.Input.BYButtonDown = true;
+        Step();
+        Assert.Equal(0f, Quaternion.Angle(off, part.localRotation), 1);
+    }
+
+    [Fact]
+    public void RangeFinderShowsTheRangeAndWritesItToTheChamberedProjectile()
+    {
+        GameObject root = Obj("RangeFinder");
+        RangeFinderChamber rf = root.AddComponent<RangeFinderChamber>();
+        rf.rangedisplay = Obj("Display", root).AddComponent<Text>();
+        rf.lm = 1 << 8;
+        rf.grip = Obj("Grip", root).AddComponent<FVRInteractiveObject>();
+        rf.chamber = Obj("Chamber", root).AddComponent<FVRFireArmChamber>();
+        rf.aperture = Obj("Aperture", root).transform;
+        rf.bip = new AudioEvent();
+        rf.bip2 = new AudioEvent();
+        FVRFireArmRound round = Round();
+        rf.chamber.SetRound(round);
+        GameObject target = Obj("Target");
+        target.transform.position = new Vector3(0f, 0f, 251.2f);
+        Box(target, Vector3.one, 8);
+        root.SetActive(true);
+        target.SetActive(true);
+        Step();
+
+        Grab(rf.grip, Hand0);
+        Hand0.Input.TriggerFloat = 0.5f;
+        Step();
+        Assert.Equal("250", rf.rangedisplay.text);
+        target.SetActive(false);
+        Step();
+        Assert.Equal("999", rf.rangedisplay.text);
+        target.SetActive(true);
+        Step();
+        Assert.Equal("250", rf.rangedisplay.text);
+
+        Hand0.Input.TriggerFloat = 0.2f;
+        Step();
+        Assert.Equal(251.7f, round.BallisticProjectilePrefab.GetComponent<BallisticProjectile>().MaxRange, 3);
+        Assert.Equal(1, Played(rf.bip));
+        Assert.Equal(1, Played(rf.bip2));
+    }
+
+    [Fact]
+    public void RearStabilizerGripFollowsThePrimaryFoldsTheBipodAndLetsGo()
+    {
+        GameObject root = Obj("Rifle");
+        LockableRifle rifle = root.AddComponent<LockableRifle>();
+        rifle.Bipod = Obj("Bipod", root).AddComponent<FVRFireArmBipod>();
+        rifle.Bipod.IsBipodActive = true;
+        RearStabilizerGrip grip = Obj("RearGrip", root, new Vector3(0f, 0f, -0.3f)).AddComponent<RearStabilizerGrip>();
+        grip.PrimaryObject = rifle;
+        root.SetActive(true);
+        Step();
+
+        rifle.Locked = true;
+        Assert.False(grip.IsInteractable());
+        rifle.Locked = false;
+        Assert.True(grip.IsInteractable());
+
+        Grab(rifle, Hand0);
+        Grab(grip, Hand1);
+        Assert.False(rifle.Bipod.IsBipodActive);
+        Assert.Same(grip, rifle.AltGrip);
+
+        // Let go of the primary while the game has it alt-held: the grip stays until that ends.
+        rifle.IsAltHeld = true;
+        Release(rifle, Hand0);
+        Step(2);
+        Assert.Same(grip, Hand1.CurrentInteractable);
+        rifle.IsAltHeld = false;
+        Step();
+        Assert.False(grip.IsHeld);
+        Assert.Null(Hand1.CurrentInteractable);
+    }
+
+    private static PIPScopeVisionToggle VisionButton(GameObject scope, PIPScopeVisionToggle.VisionMode mode)
+    {
+        PIPScopeVisionToggle button = Obj(mode + "Button", scope).AddComponent<PIPScopeVisionToggle>();
+        button.PScope = scope.GetComponent<PIPScope>();
+        button.PScopeController = scope.GetComponent<PIPScopeController>();
+        button.ButtonGeo = Obj("Geo", button.gameObject).transform;
+        button.AudEvent_TurnOn = new AudioEvent();
+        button.AudEvent_TurnOff = new AudioEvent();
+        button.Mode = mode;
+        return button;
+    }
+
+    [Fact]
+    public void VisionTogglePressTurnsItsModeOnTheOtherOffAndAnimatesTheButton()
+    {
+        GameObject scope = Obj("Scope");
+        PIPScope pip = scope.AddComponent<PIPScope>();
+        scope.AddComponent<PIPScopeController>();
+        PIPScopeVisionToggle night = VisionButton(scope, PIPScopeVisionToggle.VisionMode.NightVision);
+        PIPScopeVisionToggle thermal = VisionButton(scope, PIPScopeVisionToggle.VisionMode.Thermal);
+        scope.SetActive(true);
+        Step();
+
+        night.SimpleInteraction(Hand0);
+        Assert.True(pip.enableNightvision);
+        Assert.False(pip.enableThermal);
+        Step(1, 0.125f);
+        Assert.Equal(45f, AngleZ(night.ButtonGeo), 2);
+        Step(1, 0.125f);
+        Assert.Equal(90f, AngleZ(night.ButtonGeo), 2);
+
+        thermal.SimpleInteraction(Hand0);
+        Assert.False(pip.enableNightvision);
+        Assert.True(pip.enableThermal);
+        thermal.SimpleInteraction(Hand0);
+        Assert.False(pip.enableNightvision);
+        Assert.False(pip.enableThermal);
+        Assert.Equal(1, Played(thermal.AudEvent_TurnOn));
+        Assert.Equal(1, Played(thermal.AudEvent_TurnOff));
+    }
+
+    [Fact]
+    public void RadiationOverlayWaitsForTheEyeCameraThenFadesWithTheZone()
+    {
+        GameObject fx = Obj("Overlay");
+        fx.AddComponent<RadiationOverlay>().EnablePulsing = false;
+        fx.SetActive(true);
+        Step(2);
+        GameObject player = Obj("Player");
+        FVRPlayerBody body = player.AddComponent<FVRPlayerBody>();
+        body.Head = Obj("Head", player).transform;
+        player.SetActive(true);
+        GM.CurrentPlayerBody = body;
+        Step(2);
+        Assert.Empty(UnityEngine.Object.FindObjectsOfType<MeshRenderer>());
+
+        Camera cam = Obj("Eye", body.Head.gameObject).AddComponent<Camera>();
+        cam.nearClipPlane = 0.1f;
+        body.EyeCam = cam;
+        Step();
+        MeshRenderer quad = cam.GetComponentInChildren<MeshRenderer>();
+        Assert.Equal(0.12f, quad.transform.localPosition.z, 4);
+        Assert.False(quad.enabled);
+
+        GameObject zone = Obj("Zone");
+        zone.AddComponent<RadiationZone>();
+        zone.SetActive(true);
+        body.Head.position = new Vector3(5f, 0f, 0f);
+        Step();
+        Assert.InRange(quad.material.color.a, 0.01f, 0.1f);
+        Step(20);
+        Assert.Equal(0.2f, quad.material.color.a, 4);
+        Assert.True(quad.enabled);
+
+        body.Head.position = new Vector3(50f, 0f, 0f);
+        Step(30);
+        Assert.InRange(quad.material.color.a, 0f, 0.034f);
+        Assert.False(quad.enabled);
+    }
+}
