@@ -57,6 +57,136 @@ public class WeaponPartTests : HostTest
     }
 
     [Fact]
+    public void QuickboltMovesTheHandToTheBoltAndBackOnceTheBoltIsForward()
+    {
+        // The bolt travels 0.2 m along Z; the hand at the weapon's origin holds it halfway back.
+        GameObject root = Obj("Rifle");
+        root.transform.position = Hand0.transform.position;
+        ClosedBoltWeapon gun = root.AddComponent<ClosedBoltWeapon>();
+        ClosedBolt bolt = Obj("Bolt", root, new Vector3(0f, 0.05f, 0.1f)).AddComponent<ClosedBolt>();
+        bolt.Point_Bolt_Forward = Obj("BoltFwd", root, new Vector3(0f, 0.05f, 0.1f)).transform;
+        bolt.Point_Bolt_Rear = Obj("BoltRear", root, new Vector3(0f, 0.05f, -0.1f)).transform;
+        gun.Bolt = bolt;
+        root.AddComponent<ClosedBoltQBFixed>().ClosedBoltWeapon = gun;
+        root.SetActive(true);
+        Grab(gun, Hand0);
+        Step();
+
+        Touchpad(Hand0, 1f, 0f);
+        Assert.Same(gun, Hand0.CurrentInteractable);
+
+        GM.Options.QuickbeltOptions.BoltActionModeSetting = QuickbeltOptions.BoltActionMode.Quickbolting;
+        Touchpad(Hand0, 1f, 0f);
+        Assert.False(gun.IsHeld);
+        Assert.True(bolt.IsHeld);
+        Assert.Same(Hand0, bolt.m_hand);
+        Assert.Same(bolt, Hand0.CurrentInteractable);
+        Step(3);
+        Assert.Equal(ClosedBolt.BoltPos.Rear, bolt.CurPos);
+        Assert.Same(bolt, Hand0.CurrentInteractable);
+
+        Hand0.transform.position += new Vector3(0f, 0f, 0.3f);
+        Step();
+        Assert.Same(gun, Hand0.CurrentInteractable);
+        Assert.True(gun.IsHeld);
+        Assert.False(bolt.IsHeld);
+
+        Hand0.IsInStreamlinedMode = true;
+        Hand1.Input.BYButtonDown = true;
+        Step();
+        Assert.Same(bolt, Hand0.CurrentInteractable);
+    }
+
+    private AttachableClosedBoltReceiverDustCoverTrigger DustCover(out AttachableClosedBolt bolt)
+    {
+        GameObject root = Obj("Receiver");
+        root.transform.position = Hand1.transform.position;
+        AttachableClosedBoltWeapon weapon = root.AddComponent<AttachableClosedBoltWeapon>();
+        bolt = Obj("Bolt", root).AddComponent<AttachableClosedBolt>();
+        bolt.Weapon = weapon;
+        bolt.Point_Bolt_Forward = Obj("BoltFwd", root).transform;
+        bolt.Point_Bolt_Rear = Obj("BoltRear", root, new Vector3(0f, 0f, -0.1f)).transform;
+        AttachableClosedBoltReceiverDustCoverTrigger cover = Obj("Cover", root, new Vector3(0f, 0.03f, 0f)).AddComponent<AttachableClosedBoltReceiverDustCoverTrigger>();
+        cover.Bolt = bolt;
+        cover.DustCoverGeo = Obj("CoverGeo", root).transform;
+        cover.OpenRot = 90f;
+        cover.AudEvent_CoverOpen = new AudioEvent();
+        cover.AudEvent_CoverClose = new AudioEvent();
+        return cover;
+    }
+
+    [Fact]
+    public void DustCoverTogglesSwingsReopensWithTheBoltBackAndSnapsClosed()
+    {
+        AttachableClosedBolt bolt;
+        AttachableClosedBoltReceiverDustCoverTrigger cover = DustCover(out bolt);
+        Transform geo = cover.DustCoverGeo;
+        cover.transform.parent.gameObject.SetActive(true);
+        Step();
+
+        cover.SimpleInteraction(Hand0);
+        Assert.Equal(1, Played(cover.AudEvent_CoverOpen));
+        Step();
+        Assert.InRange(AngleZ(geo), 10f, 80f);
+        Step(4);
+        Assert.Equal(90f, AngleZ(geo), 2);
+
+        cover.SimpleInteraction(Hand0);
+        Step(12);
+        Assert.Equal(1, Played(cover.AudEvent_CoverClose));
+        Assert.Equal(0f, AngleZ(geo), 2);
+
+        // The bolt pulled back by the hand reopens the cover, and a press cannot keep it shut.
+        Grab(bolt, Hand1);
+        Hand1.transform.position += new Vector3(0f, 0f, -0.08f);
+        Step(6);
+        Assert.Equal(AttachableClosedBolt.BoltPos.Rear, bolt.CurPos);
+        Assert.Equal(2, Played(cover.AudEvent_CoverOpen));
+        Assert.Equal(90f, AngleZ(geo), 2);
+        cover.SimpleInteraction(Hand0);
+        Step(6);
+        Assert.Equal(2, Played(cover.AudEvent_CoverClose));
+        Assert.Equal(3, Played(cover.AudEvent_CoverOpen));
+        Assert.Equal(90f, AngleZ(geo), 2);
+
+        Hand1.transform.position += new Vector3(0f, 0f, 0.2f);
+        Step();
+        Assert.Equal(AttachableClosedBolt.BoltPos.Forward, bolt.CurPos);
+        Transform newGeo = Obj("OtherSideGeo", cover.transform.parent.gameObject).transform;
+        cover.SnapToClosedForNewSide(newGeo, 10f, 100f);
+        Assert.Equal(10f, AngleZ(newGeo), 2);
+        Step(6);
+        Assert.Equal(10f, AngleZ(newGeo), 2);
+        Assert.Equal(2, Played(cover.AudEvent_CoverClose));
+        cover.SimpleInteraction(Hand0);
+        Step(6);
+        Assert.Equal(100f, AngleZ(newGeo), 2);
+    }
+
+    [Fact]
+    public void DustCoverSoundNeedsItsBoltAndTheBoltsWeapon()
+    {
+        AttachableClosedBolt bolt;
+        AttachableClosedBoltReceiverDustCoverTrigger cover = DustCover(out bolt);
+        cover.Bolt = null;
+        cover.transform.parent.gameObject.SetActive(true);
+        Step();
+
+        // The state flips before the sound is reached, so the cover still swings, silently.
+        Assert.Throws<NullReferenceException>(() => cover.SimpleInteraction(Hand0));
+        Step(6);
+        Assert.Equal(90f, AngleZ(cover.DustCoverGeo), 2);
+        Assert.Empty(SM.Played);
+
+        cover.Bolt = bolt;
+        bolt.Weapon = null;
+        Assert.Throws<NullReferenceException>(() => cover.SimpleInteraction(Hand0));
+        Step(12);
+        Assert.Equal(0f, AngleZ(cover.DustCoverGeo), 2);
+        Assert.Empty(SM.Played);
+    }
+
+    [Fact]
     public void FireSelectorTogglesOnLeftPressOrByWhileTheParentIsHeld()
     {
         GameObject root = Obj("Gun");

@@ -4,7 +4,8 @@
  * the laser light, bipod, magazine and picture-in-picture scope. It is not the game. A chamber
  * fires only a live round; a fired firearm raises the scene's ShotFiredEvent; the weapons fire
  * their chamber by their selector mode (never on Safe, once per pull on Single, every frame the
- * trigger is down on FullAuto). Recoil, smoke, projectiles and rendering are not simulated.
+ * trigger is down on FullAuto). A held bolt follows the hand between its forward and rear points.
+ * Recoil, smoke, projectiles and rendering are not simulated.
  */
 using System;
 using System.Collections.Generic;
@@ -327,6 +328,24 @@ namespace FistVR
         }
     }
 
+    /// <summary>
+    /// A bolt's travel between its forward and rear points.
+    /// </summary>
+    internal static class BoltTravel
+    {
+        /// <summary>
+        /// Moves the bolt to the point of its travel nearest the hand; true when that is the
+        /// forward stop.
+        /// </summary>
+        internal static bool FollowHand(Transform bolt, Transform forward, Transform rear, Vector3 hand)
+        {
+            Vector3 travel = rear.position - forward.position;
+            float t = Mathf.Clamp01(Vector3.Dot(hand - forward.position, travel) / travel.sqrMagnitude);
+            bolt.position = forward.position + travel * t;
+            return t < 0.01f;
+        }
+    }
+
     public class ClosedBolt : FVRInteractiveObject
     {
         public enum BoltPos
@@ -336,6 +355,18 @@ namespace FistVR
         }
 
         public BoltPos CurPos;
+        public Transform Point_Bolt_Forward;
+        public Transform Point_Bolt_Rear;
+
+        /// <summary>
+        /// Held, the bolt follows the hand along its travel and is Forward only at the front stop.
+        /// </summary>
+        public override void UpdateInteraction(FVRViveHand hand)
+        {
+            base.UpdateInteraction(hand);
+            if (Point_Bolt_Forward == null || Point_Bolt_Rear == null) return;
+            CurPos = BoltTravel.FollowHand(transform, Point_Bolt_Forward, Point_Bolt_Rear, hand.Input.Pos) ? BoltPos.Forward : BoltPos.Rear;
+        }
     }
 
     public class ClosedBoltWeapon : FVRFireArm
@@ -480,6 +511,18 @@ namespace FistVR
 
         public BoltPos CurPos;
         public AttachableClosedBoltWeapon Weapon;
+        public Transform Point_Bolt_Forward;
+        public Transform Point_Bolt_Rear;
+
+        /// <summary>
+        /// Held, the bolt follows the hand along its travel and is Forward only at the front stop.
+        /// </summary>
+        public override void UpdateInteraction(FVRViveHand hand)
+        {
+            base.UpdateInteraction(hand);
+            if (Point_Bolt_Forward == null || Point_Bolt_Rear == null) return;
+            CurPos = BoltTravel.FollowHand(transform, Point_Bolt_Forward, Point_Bolt_Rear, hand.Input.Pos) ? BoltPos.Forward : BoltPos.Rear;
+        }
     }
 
     public class AttachableClosedBoltWeapon : FVRFireArm
