@@ -288,6 +288,74 @@ public class WeaponPartTests : HostTest
         Assert.Null(Hand1.CurrentInteractable);
     }
 
+    [Fact]
+    public void WristItemIsWornNearTheOtherPalmTakenOffByItsHandleAndFallsFree()
+    {
+        GameObject root = Obj("Watch");
+        root.transform.position = Hand0.transform.position;
+        FVRPhysicalObject item = root.AddComponent<FVRPhysicalObject>();
+        WristAttachmentLite wrist = root.AddComponent<WristAttachmentLite>();
+        wrist.mainObj = item;
+        wrist.mainRig = root.AddComponent<Rigidbody>();
+        wrist.mainCol = Box(root, new Vector3(0.05f, 0.05f, 0.05f));
+        wrist.phys = Obj("Phys", root);
+        wrist.WatchGeo = Obj("Geo", root);
+        wrist.posLeft = Obj("PosLeft", root, new Vector3(-0.02f, 0f, 0f));
+        wrist.posRight = Obj("PosRight", root, new Vector3(0.02f, 0f, 0f));
+        wrist.posMiddle = Obj("PosMiddle", root);
+        GameObject handle = Obj("Handle", root);
+        wrist.grabInterface = handle.AddComponent<FVRInteractiveObject>();
+        handle.SetActive(false);
+        wrist.watchQBSlot = Obj("Slot", root).AddComponent<FVRQuickBeltSlot>();
+        GameObject mag = Obj("Mag", wrist.watchQBSlot.gameObject, new Vector3(0f, 0.1f, 0f));
+        wrist.watchQBSlot.CurObject = mag.AddComponent<FVRPhysicalObject>();
+        root.SetActive(true);
+        Step();
+
+        // Carried in Hands[0] to 0.05 m from Hands[1]'s palm and let go there.
+        Grab(item, Hand0);
+        Step();
+        Hand0.transform.position = Hand1.PalmTransform.position + new Vector3(-0.05f, 0f, 0f);
+        Step(2);
+        Release(item, Hand0);
+        Hand0.transform.position = new Vector3(-0.3f, 1f, 0f);
+        Hand1.transform.position += new Vector3(0f, 0.2f, 0.1f);
+        Hand1.transform.rotation = Quaternion.Euler(0f, 0f, 40f);
+        Step(2);
+        Assert.True(root.transform.position == Hand1.transform.position);
+        Assert.Equal(0f, Quaternion.Angle(Hand1.transform.rotation, root.transform.rotation), 1);
+        Assert.True(wrist.mainRig.isKinematic);
+        Assert.False(wrist.mainCol.enabled);
+        Assert.False(wrist.phys.activeSelf);
+        Assert.True(handle.activeSelf);
+
+        Grab(wrist.grabInterface, Hand0);
+        Step();
+        Assert.Same(item, Hand0.CurrentInteractable);
+        Assert.True(item.IsHeld);
+        Assert.False(handle.activeSelf);
+
+        Hand0.transform.position += new Vector3(-0.5f, 0f, 0f);
+        Step(2);
+        Release(item, Hand0);
+        Step();
+        Vector3 dropped = root.transform.position;
+        Hand1.transform.position += new Vector3(0f, 0.3f, 0f);
+        Step(2);
+        Assert.True(root.transform.position == dropped);
+        Assert.False(wrist.mainRig.isKinematic);
+        Assert.True(wrist.mainCol.enabled);
+        Assert.True(wrist.phys.activeSelf);
+
+        // Taken out of the watch's slot, the magazine is unparented where it is.
+        Assert.True(mag.transform.IsChildOf(root.transform));
+        Vector3 magPos = mag.transform.position;
+        Grab(wrist.watchQBSlot.CurObject, Hand1);
+        Step();
+        Assert.Null(mag.transform.parent);
+        Assert.True(mag.transform.position == magPos);
+    }
+
     private static PIPScopeVisionToggle VisionButton(GameObject scope, PIPScopeVisionToggle.VisionMode mode)
     {
         PIPScopeVisionToggle button = Obj(mode + "Button", scope).AddComponent<PIPScopeVisionToggle>();

@@ -4,7 +4,8 @@
  * game; it exists so that the mod's scripts run here unchanged. Each frame, inside the engine's
  * step, every hand refreshes Pos and FilteredRight from its transform and calls UpdateInteraction
  * on the object it holds, then every active, enabled interactive object gets FVRUpdate; after the
- * frame the hands' ...Down flags are cleared.
+ * frame the hands' ...Down flags are cleared. A held physical object is carried by its hand, and
+ * taking one in hand empties the quickbelt slot that held it.
  */
 using System;
 using UnityEngine;
@@ -198,10 +199,47 @@ namespace FistVR
         public FVRObject ObjectWrapper;
         public Rigidbody RootRigidbody;
 
+        private FVRViveHand m_carrier;
+        private Vector3 m_carrierPos;
+        private Quaternion m_carrierRot;
+
         public override void Awake()
         {
             base.Awake();
             RootRigidbody = GetComponent<Rigidbody>();
+        }
+
+        /// <summary>
+        /// Taken in hand, it leaves any quickbelt slot that holds it.
+        /// </summary>
+        public override void BeginInteraction(FVRViveHand hand)
+        {
+            base.BeginInteraction(hand);
+            foreach (FVRQuickBeltSlot slot in FindObjectsOfType<FVRQuickBeltSlot>())
+            {
+                if (slot.CurObject == this) slot.CurObject = null;
+            }
+            m_carrier = hand;
+            m_carrierPos = hand.transform.position;
+            m_carrierRot = hand.transform.rotation;
+        }
+
+        /// <summary>
+        /// Carried: it moves and turns with the hand by as much as the hand has since the last
+        /// frame.
+        /// </summary>
+        public override void UpdateInteraction(FVRViveHand hand)
+        {
+            base.UpdateInteraction(hand);
+            Transform h = hand.transform;
+            if (m_carrier == hand && (h.position != m_carrierPos || Quaternion.Angle(h.rotation, m_carrierRot) > 0f))
+            {
+                Quaternion turn = h.rotation * Quaternion.Inverse(m_carrierRot);
+                transform.SetPositionAndRotation(h.position + turn * (transform.position - m_carrierPos), turn * transform.rotation);
+            }
+            m_carrier = hand;
+            m_carrierPos = h.position;
+            m_carrierRot = h.rotation;
         }
 
         /// <summary>
