@@ -165,8 +165,8 @@ public class Pansarvarnsgevar_Latch : FVRInteractiveObject
             {
                 // not unlocked yet: snap/hold at closed and do not move to open state
                 m_tarRot = GetClosedRot();
-                // Returning here skips the main target below, holding the latch closed while the
-                // unlock arm still follows the hand.
+                // Returning here skips the main target below, holding the latch closed; the
+                // unlock arm stays at rest, since FVRUpdate resets its target while Closed.
                 return;
             }
         }
