@@ -229,8 +229,8 @@ public class AdvanceLaserSightController : MonoBehaviour
     public bool UseYards = false;
 
     /// <summary>
-    /// Only WakeFromSleep resets the countdown. Physical button gestures and mode changes call it;
-    /// controller shortcuts, button releases and scanning do not.
+    /// Only WakeFromSleep and ToggleSleep reset the countdown. Physical button gestures and mode
+    /// changes call WakeFromSleep; controller shortcuts, button releases and scanning do not.
     /// </summary>
     [Tooltip("Seconds of inactivity before the OLED enters sleep mode. Set to 0 to never sleep.")]
     public float SleepTimeoutSeconds = 30f;
@@ -590,7 +590,8 @@ public class AdvanceLaserSightController : MonoBehaviour
         // 4. Inactivity & Sleep handling
         if (SleepTimeoutSeconds > 0f && !_isSleeping)
         {
-            // Once asleep this block stops counting; only WakeFromSleep resets the timer.
+            // Once asleep this block stops counting; only WakeFromSleep and ToggleSleep reset the
+            // timer.
             _inactivityTimer += Time.deltaTime;
             if (_inactivityTimer >= SleepTimeoutSeconds)
             {
@@ -815,9 +816,10 @@ public class AdvanceLaserSightController : MonoBehaviour
     public void NotifyPhysicalButtonShort(AdvanceLaserSightKnob.ControlRole role)
     {
         // Any button gesture wakes the screen and restarts the sleep countdown before the action
-        // runs, except in the off position, where WakeFromSleep does nothing.
-        WakeFromSleep(); // Interaction wakes up sleeping OLED
+        // runs, except in the off position, where WakeFromSleep does nothing, and for ToggleSleep,
+        // which wakes or sleeps the screen itself.
         LrfButtonAction action = GetButtonAction(role, 0);
+        if (action != LrfButtonAction.ToggleSleep) WakeFromSleep(); // Interaction wakes up sleeping OLED
         if (EnableDebugLogging) Debug.Log($"[AdvanceLaserSightController] Button {role} Short -> {action}");
         ExecuteAction(action, true);
     }
@@ -827,8 +829,8 @@ public class AdvanceLaserSightController : MonoBehaviour
     /// </summary>
     public void NotifyPhysicalButtonDouble(AdvanceLaserSightKnob.ControlRole role)
     {
-        WakeFromSleep(); // Interaction wakes up sleeping OLED
         LrfButtonAction action = GetButtonAction(role, 1);
+        if (action != LrfButtonAction.ToggleSleep) WakeFromSleep(); // Interaction wakes up sleeping OLED
         if (EnableDebugLogging) Debug.Log($"[AdvanceLaserSightController] Button {role} Double -> {action}");
         ExecuteAction(action, true);
     }
@@ -838,10 +840,10 @@ public class AdvanceLaserSightController : MonoBehaviour
     /// </summary>
     public void NotifyPhysicalButtonHoldStart(AdvanceLaserSightKnob.ControlRole role)
     {
-        WakeFromSleep(); // Interaction wakes up sleeping OLED
         // Hold start runs the hold binding with isStart true. MomentaryRangeScan starts scanning,
         // MomentaryLaser lights the laser, and any other action behaves as a plain press.
         LrfButtonAction action = GetButtonAction(role, 2);
+        if (action != LrfButtonAction.ToggleSleep) WakeFromSleep(); // Interaction wakes up sleeping OLED
         if (EnableDebugLogging) Debug.Log($"[AdvanceLaserSightController] Button {role} HoldStart -> {action}");
         ExecuteAction(action, true);
     }
@@ -1000,7 +1002,8 @@ public class AdvanceLaserSightController : MonoBehaviour
         else if (action == LrfButtonAction.ToggleSleep)
         {
             // Calls SetSleeping directly, so this path skips the off-position check in
-            // WakeFromSleep.
+            // WakeFromSleep. The countdown restarts, so a screen woken from its timeout stays awake.
+            _inactivityTimer = 0f;
             SetSleeping(!_isSleeping);
         }
 

@@ -385,6 +385,13 @@ public class LaserSightTests : HostTest
         Step(10);
         Assert.False(m_ctl.ScreenCanvasObject.activeSelf);
 
+        // A button bound to ToggleSleep wakes the screen from its timeout, then sleeps it.
+        m_ctl.MiddleButtonShortAction = AdvanceLaserSightController.LrfButtonAction.ToggleSleep;
+        Tap(m_mid);
+        Assert.True(m_ctl.ScreenCanvasObject.activeSelf);
+        Tap(m_mid);
+        Assert.False(m_ctl.ScreenCanvasObject.activeSelf);
+
         Tap(m_right);
         Dial();
         Assert.Equal("OFF", m_ctl.P1_ModeText.text);
