@@ -39,6 +39,8 @@ public static class Program
         carbine.Chamber = Chamber(carbine, 0.1f, FireArmRoundType.a556_45_Nato);
         carbine.MuzzlePos = Obj("Muzzle", carbineGo, 0f, 0f, 0.5f).transform;
         carbine.Bolt = Obj("Bolt", carbineGo, 0f, 0.03f).AddComponent<ClosedBolt>();
+        carbine.Bolt.Point_Bolt_Forward = Obj("BoltForward", carbineGo, 0f, 0.03f).transform;
+        carbine.Bolt.Point_Bolt_Rear = Obj("BoltRear", carbineGo, 0f, 0.03f, -0.1f).transform;
         carbineGo.AddComponent<ClosedBoltQBFixed>().ClosedBoltWeapon = carbine;
         Transform selector = Obj("SelectorPart", carbineGo, 0.02f).AddComponent<FireAttachableFireSelector>().transform;
         var rearGrip = Obj("RearGrip", carbineGo, 0f, -0.05f, -0.1f).AddComponent<AltGrip_Rear>();
@@ -166,6 +168,9 @@ public static class Program
         Touchpad(-1f);
         Touchpad(1f);
         string onBolt = Held();
+        MoveHand(carbine.Bolt.Point_Bolt_Rear);
+        Step(1);
+        MoveHand(carbine.Bolt.Point_Bolt_Forward);
         Step(1);
         Print("FireAttachableFireSelector", $"part at {selector.localEulerAngles.y:F0} deg");
         Print("ClosedBoltQBFixed", $"hand onto the {onBolt}, then back onto the {Held()}");

@@ -2,8 +2,8 @@
  * Lets the hand holding a closed-bolt weapon jump onto its bolt and back when the game's
  * Quickbolting bolt-action option is chosen. A two-state flag drives it: when idle, an input while
  * the weapon is held moves the hand from the weapon onto the bolt; when active, the hand returns
- * to the weapon once the bolt reports it is forward. The flag resets whenever neither the weapon
- * nor the bolt is held.
+ * to the weapon once the bolt, having left forward, reports it is forward again. The flag resets
+ * whenever neither the weapon nor the bolt is held.
  */
 using FistVR;
 using UnityEngine;
@@ -12,6 +12,7 @@ public class ClosedBoltQBFixed : MonoBehaviour
 {
     public ClosedBoltWeapon ClosedBoltWeapon;
     private bool _isQuickboltingActive = false;
+    private bool _boltHasLeftForward = false;
 
     public void Update()
     {
@@ -63,13 +64,19 @@ public class ClosedBoltQBFixed : MonoBehaviour
                     heldHand.ForceSetInteractable(ClosedBoltWeapon.Bolt);
                     
                     _isQuickboltingActive = true;
+                    _boltHasLeftForward = false;
                 }
             }
         }
         else
         {
-            // Hand control back to the weapon once the bolt is forward
-            if (ClosedBoltWeapon.Bolt.CurPos == ClosedBolt.BoltPos.Forward)
+            // The bolt rests forward when the switch is made, so it must be pulled back first.
+            if (ClosedBoltWeapon.Bolt.CurPos != ClosedBolt.BoltPos.Forward)
+            {
+                _boltHasLeftForward = true;
+            }
+            // Hand control back to the weapon once the bolt is forward again
+            else if (_boltHasLeftForward)
             {
                 // The hand is read from the bolt, since the weapon has had no hand since the
                 // switch.

@@ -44,8 +44,8 @@ public class RangeFinderChamber : MonoBehaviour
                 Ray ray = new Ray();
                 ray.origin = aperture.position;
                 ray.direction = aperture.forward;
-                // The masked ray reaches 1500 and hits at 1000 or more are clamped to 1000. For
-                // example, a hit at 250.7 shows "250" and stores 251.7.
+                // The masked ray reaches 1500 and hits at 1000 or more are clamped to 1000, as is a
+                // miss. For example, a hit at 250.7 shows "250" and stores 251.7.
                 if (Physics.Raycast(ray, out hit, 1500f, lm))
                 {
                     if (hit.distance >= 1000f)
@@ -59,7 +59,7 @@ public class RangeFinderChamber : MonoBehaviour
                         range = hit.distance + 1f;
                     }
                 }
-                else if (!Physics.Raycast(ray, out hit))
+                else
                 {
                     rangedisplay.text = "999";
                     range = 1000f;

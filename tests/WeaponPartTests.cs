@@ -59,9 +59,9 @@ public class WeaponPartTests : HostTest
     [Fact]
     public void QuickboltMovesTheHandToTheBoltAndBackOnceTheBoltIsForward()
     {
-        // The bolt travels 0.2 m along Z; the hand at the weapon's origin holds it halfway back.
+        // The bolt travels 0.2 m along Z; the hand starts level with its front stop.
         GameObject root = Obj("Rifle");
-        root.transform.position = Hand0.transform.position;
+        root.transform.position = Hand0.transform.position - new Vector3(0f, 0f, 0.1f);
         ClosedBoltWeapon gun = root.AddComponent<ClosedBoltWeapon>();
         ClosedBolt bolt = Obj("Bolt", root, new Vector3(0f, 0.05f, 0.1f)).AddComponent<ClosedBolt>();
         bolt.Point_Bolt_Forward = Obj("BoltFwd", root, new Vector3(0f, 0.05f, 0.1f)).transform;
@@ -82,6 +82,10 @@ public class WeaponPartTests : HostTest
         Assert.Same(Hand0, bolt.m_hand);
         Assert.Same(bolt, Hand0.CurrentInteractable);
         Step(3);
+        Assert.Equal(ClosedBolt.BoltPos.Forward, bolt.CurPos);
+        Assert.Same(bolt, Hand0.CurrentInteractable);
+        Hand0.transform.position -= new Vector3(0f, 0f, 0.1f);
+        Step();
         Assert.Equal(ClosedBolt.BoltPos.Rear, bolt.CurPos);
         Assert.Same(bolt, Hand0.CurrentInteractable);
 
@@ -247,6 +251,12 @@ public class WeaponPartTests : HostTest
         target.SetActive(true);
         Step();
         Assert.Equal("250", rf.rangedisplay.text);
+        // Off the mask the target is a miss too, and the last reading is not kept.
+        target.layer = 0;
+        Step();
+        Assert.Equal("999", rf.rangedisplay.text);
+        target.layer = 8;
+        Step();
 
         Hand0.Input.TriggerFloat = 0.2f;
         Step();

@@ -87,16 +87,7 @@ namespace UnityEngine
 
     public static class Physics
     {
-        /// <summary>
-        /// Every layer but Ignore Raycast (2).
-        /// </summary>
-        public const int DefaultRaycastLayers = ~(1 << 2);
         public const int AllLayers = ~0;
-
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo)
-        {
-            return Raycast(ray.origin, ray.direction, out hitInfo, float.PositiveInfinity, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-        }
 
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask)
         {
