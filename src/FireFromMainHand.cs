@@ -170,10 +170,16 @@ public class FireFromMainHand : MonoBehaviour
         }
 
         // While the rifle is not held, any forced held state is cleared and m_hasActiveHand stays
-        // false, so LateUpdate leaves the triggers alone.
+        // false, so LateUpdate leaves the triggers alone. An underbarrel interaction begun for the
+        // rifle's hand ends with it; one the hand itself holds is left alone.
         if (!MainRifle.IsHeld || MainRifle.m_hand == null)
         {
             ClearUnderbarrelHeldState();
+            FVRFireArmAttachment heldAttachment = GetUnderbarrelAttachment();
+            if (heldAttachment != null && heldAttachment.IsHeld && heldAttachment.m_hand.CurrentInteractable != heldAttachment)
+            {
+                heldAttachment.EndInteraction(heldAttachment.m_hand);
+            }
             if (DebugInput) Debug.Log("[FireFromMainHand] Main rifle not held or hand missing.");
             return;
         }

@@ -270,6 +270,27 @@ public class FirearmTests : HostTest
     }
 
     [Fact]
+    public void ShellSlideOnABreakActionIsGrabbableWhileItsHingeIsOpen()
+    {
+        GameObject go = Obj("BreakAction");
+        BreakActionWeapon gun = go.AddComponent<BreakActionWeapon>();
+        FVRFireArmChamber chamber = Chamber(go, gun);
+        ChamberShellInsertEject slide = chamber.gameObject.AddComponent<ChamberShellInsertEject>();
+        slide.Chamber = chamber;
+        slide.ChamberPoint_Back = Obj("Back", go).transform;
+        slide.ChamberPoint_Forward = Obj("Front", go, new Vector3(0f, 0f, 0.2f)).transform;
+        go.SetActive(true);
+        Step();
+        Assert.False(slide.IsInteractable());
+        gun.m_isLatched = false;
+        Step();
+        Assert.True(slide.IsInteractable());
+        gun.m_isLatched = true;
+        Step();
+        Assert.False(slide.IsInteractable());
+    }
+
+    [Fact]
     public void ShellSlideKeepsRoundOnQuickPullAndSeatsTheNearestLooseRound()
     {
         ChamberShellInsertEject slide = ShellSlide();
@@ -393,6 +414,11 @@ public class FirearmTests : HostTest
         Hold(Hand0, ub.Chamber, 3);
         Assert.Equal(4, Shots(ub));
         Assert.Equal(0, Shots(rifle));
+        // Let go of the rifle, the hand lets go of the underbarrel too.
+        Release(rifle, Hand0);
+        Step();
+        Assert.False(ub.Attachment.IsHeld);
+        Grab(rifle, Hand0);
 
         Pull(Hand0, 0f);
         Touchpad(Hand0, -1f, 0f);

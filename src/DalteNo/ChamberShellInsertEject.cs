@@ -69,8 +69,7 @@ public class ChamberShellInsertEject : FVRInteractiveObject
         //BO mid chamber check
         private BreakActionWeapon BOWeapon;
         /// <summary>
-        /// Refreshed from the break-action latch in FVRUpdate, only inside its movement branch, and
-        /// read by IsInteractable.
+        /// Refreshed from the break-action latch on every FVRUpdate, and read by IsInteractable.
         /// </summary>
         private bool BOWeaponHingeOpen = false;
 
@@ -141,7 +140,7 @@ public class ChamberShellInsertEject : FVRInteractiveObject
         public override bool IsInteractable()
         {
             // Grabbable only while the chamber holds a round, and on a break-action weapon only
-            // once its hinge has been seen unlatched.
+            // while its hinge is unlatched.
             return this.Chamber.IsFull && (this.BOWeaponHingeOpen || BOWeapon == null);
         }
 
@@ -192,8 +191,8 @@ public class ChamberShellInsertEject : FVRInteractiveObject
             // Accumulates on every call, held or not, so it measures time since the last
             // BeginInteraction.
             this.m_timeHeld += Time.deltaTime;
-            // Everything below, including state changes and the hinge refresh, runs only while the
-            // chamber is more than 0.001 from its target.
+            // The movement and state changes below run only while the chamber is more than 0.001
+            // from its target; the hinge refresh after them runs every frame.
             if (Mathf.Abs(this.m_curZ - this.m_tarZ) > 0.001f)
             {
                 // Moves at 1 unit per second however fast the hand moves, so a 0.3 travel takes
@@ -331,18 +330,18 @@ public class ChamberShellInsertEject : FVRInteractiveObject
                 {
                     SM.PlayGenericSound(this.AudEvent_ShellInStart, base.transform.position);
                 }
+            }
 
-                // BO hinge-open check
-                if (BOWeapon != null)
+            // BO hinge-open check
+            if (BOWeapon != null)
+            {
+                // An unlatched hinge is what lets IsInteractable allow grabbing on a
+                // break-action weapon.
+                if (!BOWeapon.m_isLatched)
                 {
-                    // An unlatched hinge is what lets IsInteractable allow grabbing on a
-                    // break-action weapon.
-                    if (!BOWeapon.m_isLatched)
-                    {
-                        this.BOWeaponHingeOpen = true;
-                    }
-                    else this.BOWeaponHingeOpen = false;
+                    this.BOWeaponHingeOpen = true;
                 }
+                else this.BOWeaponHingeOpen = false;
             }
         }
 
