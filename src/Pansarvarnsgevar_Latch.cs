@@ -165,8 +165,8 @@ public class Pansarvarnsgevar_Latch : FVRInteractiveObject
             {
                 // not unlocked yet: snap/hold at closed and do not move to open state
                 m_tarRot = GetClosedRot();
-                // Returning here skips the main target below, holding the latch closed; the
-                // unlock arm stays at rest, since FVRUpdate resets its target while Closed.
+                // Returning here skips the main target below, holding the latch closed while the
+                // unlock arm still follows the hand.
                 return;
             }
         }
@@ -201,8 +201,8 @@ public class Pansarvarnsgevar_Latch : FVRInteractiveObject
         if (m_state == State.Closed)
         {
             // Cleared on every call while Closed, so UpdateInteraction must register the unlock
-            // again until the latch leaves Closed.
-            m_tarUnlockRot = UnlockRotMin;
+            // again until the latch leaves Closed; the unlock arm rests only while nobody holds it.
+            if (!IsHeld) m_tarUnlockRot = UnlockRotMin;
             m_isUnlocked = false;
         }
 

@@ -5,9 +5,9 @@
  * Awake resolves both visuals, either by a name hint or by moving to a child that has a renderer,
  * records their base local pose, and turns off any enabled Animator above them. FVRUpdate opens the chamber only
  * while TailLatch is open and writes the trigger and safety values through ApplyAnimatedAxis.
- * LateUpdate writes the rotations again and starts a coroutine that checks them at the end of the
- * frame. Every written value replaces one axis of the stored base pose rather than adding to it,
- * so the base must be captured before the first write.
+ * LateUpdate writes the rotated parts' rotations again and starts a coroutine that checks them at
+ * the end of the frame. Every written value replaces one axis of the stored base pose rather than
+ * adding to it, so the base must be captured before the first write.
  */
 using System;
 using System.Collections.Generic;
@@ -192,13 +192,16 @@ public class Pansarvarnsgevar_Launcher : FVRFireArm
 
 		// Apply safety lever
 		float safetyVal = SafetyOn ? SafetyOnValue : SafetyOffValue;
-		// The safety is written every frame whether it changed or not. Without a SafetyLever, the
-		// value goes onto the launcher's own transform.
-		Transform stTarget = SafetyLever != null ? SafetyLever : this.transform;
-		ApplyAnimatedAxis(stTarget, SafetyAnimateMode, SafetyAxis, safetyVal, m_safetyBaseLocalPos, m_safetyBaseLocalEuler);
-		if (DebugSafetyAnim)
+		// The safety is written every frame whether it changed or not. Without a SafetyLever,
+		// nothing is posed.
+		Transform stTarget = SafetyLever;
+		if (stTarget != null)
 		{
-			Debug.Log($"[Pansarvarnsgevar_Launcher] SafetyAnim applied - value={safetyVal} SafetyOn={SafetyOn} target={stTarget.name}");
+			ApplyAnimatedAxis(stTarget, SafetyAnimateMode, SafetyAxis, safetyVal, m_safetyBaseLocalPos, m_safetyBaseLocalEuler);
+			if (DebugSafetyAnim)
+			{
+				Debug.Log($"[Pansarvarnsgevar_Launcher] SafetyAnim applied - value={safetyVal} SafetyOn={SafetyOn} target={stTarget.name}");
+			}
 		}
 	}
 
@@ -241,10 +244,10 @@ public class Pansarvarnsgevar_Launcher : FVRFireArm
 	// Ensure final rotation isn't overwritten by other systems: log if expected != actual next frame
 	private void LateUpdate()
 	{
-		if (Trigger != null)
+		if (Trigger != null && TriggerAnimateMode == AnimateMode.Rotation)
 		{
-			// Runs after the Update phase and always writes rotation from the base Euler, whatever
-			// TriggerAnimateMode is.
+			// Runs after the Update phase and writes the rotation again from the base Euler; a
+			// translated trigger keeps the position FVRUpdate gave it.
 			Vector3 e = m_triggerBaseLocalEuler;
 			float tval = Mathf.Lerp(Trigger_ForwardValue, Trigger_RearwardValue, m_triggerFloat);
 			SetAxisValue(ref e, TriggerAxis, tval);
@@ -254,8 +257,8 @@ public class Pansarvarnsgevar_Launcher : FVRFireArm
 			StartCoroutine(CheckOverwriteRotation(Trigger, Quaternion.Euler(e), "Launcher.Trigger"));
 		}
 
-		Transform st = SafetyLever != null ? SafetyLever : this.transform;
-		if (st != null)
+		Transform st = SafetyLever;
+		if (st != null && SafetyAnimateMode == AnimateMode.Rotation)
 		{
 			Vector3 s = m_safetyBaseLocalEuler;
 			float sval = SafetyOn ? SafetyOnValue : SafetyOffValue;

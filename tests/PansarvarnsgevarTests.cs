@@ -89,6 +89,7 @@ public class PansarvarnsgevarTests : HostTest
         Latch(Hand1, new Vector3(0f, -0.3f, 1f), 3);
         Assert.Equal(Pansarvarnsgevar_Latch.PGLatchState.Closed, m_latch.LState);
         Assert.Equal(0f, breech.localEulerAngles.z, 3);
+        Assert.Equal(15f, m_latch.LatchVisual.localEulerAngles.x, 2);
 
         Latch(Hand1, new Vector3(1f, -0.3f, 0f), 12);
         Assert.True(m_latch.IsOpen());
@@ -157,6 +158,31 @@ public class PansarvarnsgevarTests : HostTest
         Step(3);
         Assert.Equal(2, shots);
         Assert.False(m_chamber.IsSpent);
+    }
+
+    [Fact]
+    public void TranslatedPartsKeepTheirRotationAndNoLeverLeavesTheLauncherAlone()
+    {
+        m_pg.TriggerAnimateMode = Pansarvarnsgevar_Launcher.AnimateMode.Translation;
+        m_pg.TriggerAxis = Pansarvarnsgevar_Launcher.Axis.Z;
+        m_pg.Trigger_RearwardValue = 0.02f;
+        m_pg.SafetyAnimateMode = Pansarvarnsgevar_Launcher.AnimateMode.Translation;
+        m_pg.SafetyOnValue = 0.01f;
+        Grab(m_pg, Hand0);
+        Hand0.Input.TriggerFloat = 1f;
+        Step();
+        Touchpad(Hand0, -1f, 0f);
+        Assert.Equal(0.02f, m_pg.Trigger.localPosition.z, 4);
+        Assert.Equal(0.01f, m_pg.SafetyLever.localPosition.x, 4);
+        Assert.Equal(Vector3.zero, m_pg.Trigger.localEulerAngles);
+        Assert.Equal(Vector3.zero, m_pg.SafetyLever.localEulerAngles);
+
+        // With no safety lever, the launcher's own pose is not touched.
+        m_pg.SafetyAnimateMode = Pansarvarnsgevar_Launcher.AnimateMode.Rotation;
+        m_pg.SafetyLever = null;
+        m_pg.transform.rotation = Quaternion.Euler(0f, 30f, 0f);
+        Step();
+        Assert.Equal(30f, m_pg.transform.localEulerAngles.y, 2);
     }
 
     [Fact]
