@@ -153,6 +153,11 @@ public class RadiationOverlay : MonoBehaviour
             // Prevents a second quad when setup runs again after the camera changed.
             Destroy(m_overlayQuad);
         }
+        if (m_overlayMaterial != null)
+        {
+            // The old quad's material was made here too, so it goes with it.
+            Destroy(m_overlayMaterial);
+        }
 
         // Create a flat camera-aligned quad
         m_overlayQuad = GameObject.CreatePrimitive(PrimitiveType.Quad);
