@@ -233,7 +233,7 @@ public class BreakOpenFlareGun_NoHammerSafe : H3VRUtils.BreakOpenFlareGun
             bool hasFore = AltGrip != null;
             bool isBraced = this.IsShoulderStabilized();
             // Recoil gets the two-hand, foregrip and shoulder states with a null profile.
-            try { this.Recoil(isStabilized, hasFore, isBraced, (FVRFireArmRecoilProfile)null, 1f); }
+            try { this.Recoil(isStabilized, hasFore, isBraced, null, 1f); }
             catch { }
         }
         catch { }
@@ -250,14 +250,14 @@ public class BreakOpenFlareGun_NoHammerSafe : H3VRUtils.BreakOpenFlareGun
             }
             else if (Chamber.GetRound() != null && Chamber.GetRound().IsCaseless)
             {
-                Chamber.SetRound((FVRFireArmRound)null, false);
+                Chamber.SetRound(null, false);
             }
 
             // Checked after the infinite-ammo branch, so this setting removes the round in every
             // case.
             if (this.DeletesCartridgeOnFire)
             {
-                Chamber.SetRound((FVRFireArmRound)null, false);
+                Chamber.SetRound(null, false);
             }
         }
         catch { }
@@ -352,7 +352,7 @@ public class BreakOpenFlareGun_NoHammerSafe : H3VRUtils.BreakOpenFlareGun
                          + Chamber.transform.up * EjectVelocity.y
                          + Chamber.transform.right * EjectVelocity.x;
 
-            var thrown = Chamber.EjectRound(pos, vel, EjectAngular, false);
+            Chamber.EjectRound(pos, vel, EjectAngular, false);
         }
         catch (Exception) { /* swallow */ }
     }

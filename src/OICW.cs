@@ -159,12 +159,11 @@ public class OICW : ClosedBoltWeapon
             GL.ProcessInput(hand, true, this);
 
             // Lock GL into single-fire mode
-            int glSingleIdx = m_glSingleIdx;
             // The single-fire index is written after the launcher processes input each frame,
             // which overrides any mode change made there.
-            if (glSingleIdx >= 0)
+            if (m_glSingleIdx >= 0)
             {
-                SetPrivateField(GL, "m_fireSelectorMode", glSingleIdx);
+                SetPrivateField(GL, "m_fireSelectorMode", m_glSingleIdx);
             }
 
             // Reset GL's trigger-reset guard when the trigger is visibly released

@@ -9,7 +9,6 @@
  */
 using FistVR;
 using UnityEngine;
-using DalteNo;
 
 public class Pansarvarnsgevar_Latch : FVRInteractiveObject
 {
@@ -42,8 +41,8 @@ public class Pansarvarnsgevar_Latch : FVRInteractiveObject
     /// Breech pivot angles at fully closed and fully open; UpdateBreechPivot blends between them by
     /// latch progress.
     /// </summary>
-    public UnityEngine.Vector3 BreechClosedLocalEuler; // e.g. (0,0,0)
-    public UnityEngine.Vector3 BreechOpenLocalEuler;
+    public Vector3 BreechClosedLocalEuler; // e.g. (0,0,0)
+    public Vector3 BreechOpenLocalEuler;
 
     //members//
     public float RotMin = 0f;

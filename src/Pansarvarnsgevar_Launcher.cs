@@ -194,13 +194,12 @@ public class Pansarvarnsgevar_Launcher : FVRFireArm
 		float safetyVal = SafetyOn ? SafetyOnValue : SafetyOffValue;
 		// The safety is written every frame whether it changed or not. Without a SafetyLever,
 		// nothing is posed.
-		Transform stTarget = SafetyLever;
-		if (stTarget != null)
+		if (SafetyLever != null)
 		{
-			ApplyAnimatedAxis(stTarget, SafetyAnimateMode, SafetyAxis, safetyVal, m_safetyBaseLocalPos, m_safetyBaseLocalEuler);
+			ApplyAnimatedAxis(SafetyLever, SafetyAnimateMode, SafetyAxis, safetyVal, m_safetyBaseLocalPos, m_safetyBaseLocalEuler);
 			if (DebugSafetyAnim)
 			{
-				Debug.Log($"[Pansarvarnsgevar_Launcher] SafetyAnim applied - value={safetyVal} SafetyOn={SafetyOn} target={stTarget.name}");
+				Debug.Log($"[Pansarvarnsgevar_Launcher] SafetyAnim applied - value={safetyVal} SafetyOn={SafetyOn} target={SafetyLever.name}");
 			}
 		}
 	}
@@ -257,15 +256,14 @@ public class Pansarvarnsgevar_Launcher : FVRFireArm
 			StartCoroutine(CheckOverwriteRotation(Trigger, Quaternion.Euler(e), "Launcher.Trigger"));
 		}
 
-		Transform st = SafetyLever;
-		if (st != null && SafetyAnimateMode == AnimateMode.Rotation)
+		if (SafetyLever != null && SafetyAnimateMode == AnimateMode.Rotation)
 		{
 			Vector3 s = m_safetyBaseLocalEuler;
 			float sval = SafetyOn ? SafetyOnValue : SafetyOffValue;
 			SetAxisValue(ref s, SafetyAxis, sval);
-			st.localEulerAngles = s;
-			if (DebugSafetyAnim) Debug.Log($"[Pansarvarnsgevar_Launcher] LateUpdate applied Safety.euler = {s} (value={sval}) target={st.name}");
-			StartCoroutine(CheckOverwriteRotation(st, Quaternion.Euler(s), "Launcher.Safety"));
+			SafetyLever.localEulerAngles = s;
+			if (DebugSafetyAnim) Debug.Log($"[Pansarvarnsgevar_Launcher] LateUpdate applied Safety.euler = {s} (value={sval}) target={SafetyLever.name}");
+			StartCoroutine(CheckOverwriteRotation(SafetyLever, Quaternion.Euler(s), "Launcher.Safety"));
 		}
 	}
 

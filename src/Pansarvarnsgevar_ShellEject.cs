@@ -139,18 +139,18 @@ public class Pansarvarnsgevar_ShellEject : FVRInteractiveObject
 		base.FVRUpdate();
 		m_timeHeld += Time.deltaTime;
 		// Does nothing once the chamber is within 0.001 of its target.
-		if (!(Mathf.Abs(m_curZ - m_tarZ) > 0.001f))
+		if (Mathf.Abs(m_curZ - m_tarZ) <= 0.001f)
 		{
 			return;
 		}
 		// Moves at 1 unit per second, so a 0.3 slide takes 0.3 s.
-		m_curZ = Mathf.MoveTowards(m_curZ, m_tarZ, Time.deltaTime * 1f);
+		m_curZ = Mathf.MoveTowards(m_curZ, m_tarZ, Time.deltaTime);
 		PG.Chamber.transform.localPosition = new Vector3(PG.Chamber.transform.localPosition.x, PG.Chamber.transform.localPosition.y, m_curZ);
 		float distToBack = Mathf.Abs(m_curZ - ChamberPoint_Back.localPosition.z);
 		float distToForward = Mathf.Abs(m_curZ - ChamberPoint_Forward.localPosition.z);
 		ChamberSlideState prevState = CSState;
 		// Out is tested first, so if both points are within the threshold, Out wins.
-		CSState = ((!(distToBack < ZThreshold)) ? ((!(distToForward < ZThreshold)) ? ChamberSlideState.Middle : ChamberSlideState.In) : ChamberSlideState.Out);
+		CSState = distToBack < ZThreshold ? ChamberSlideState.Out : (distToForward < ZThreshold ? ChamberSlideState.In : ChamberSlideState.Middle);
 		if (CSState == ChamberSlideState.Out && prevState != ChamberSlideState.Out)
 		{
 			PG.PlayAudioAsHandling(AudEvent_ShellOut, base.transform.position);

@@ -93,7 +93,7 @@ public class RearStabilizerGrip : FVRAlternateGrip
         base.UpdateInteraction(hand);
         // Stays held only while the primary object is held or alt-held; otherwise it breaks its
         // own interaction.
-        if (!(PrimaryObject != null) || PrimaryObject.IsHeld || PrimaryObject.IsAltHeld)
+        if (PrimaryObject == null || PrimaryObject.IsHeld || PrimaryObject.IsAltHeld)
         {
             return;
         }
