@@ -1566,7 +1566,7 @@ public class AdvanceLaserSightController : MonoBehaviour
             {
                 float sum = 0f;
                 for (int i = 0; i < _distanceSamples.Count; i++) sum += _distanceSamples[i];
-                _lastRangeMeters = sum / (float)_distanceSamples.Count;
+                _lastRangeMeters = sum / _distanceSamples.Count;
             }
             else
             {
@@ -1841,7 +1841,7 @@ public class AdvanceLaserSightController : MonoBehaviour
             launchHeightOverBore = -localMuzzle.y;
         }
 
-        float elevMoa = 0f;
+        float elevDeg = 0f;
 
         // The simulation needs a speed above 1 m/s, a mass and a diameter; otherwise the
         // drop-curve fallback is tried.
@@ -1864,11 +1864,11 @@ public class AdvanceLaserSightController : MonoBehaviour
                     launchZeroOffset = Mathf.Atan2(localMuzzleDir.y, localMuzzleDir.z);
 
                     // Apply fixed drop compensation from the firearm
-                    float xTrim = fa.GetCombinedFixedDrop(fa.AccuracyClass);
+                    float fixedDrop = fa.GetCombinedFixedDrop(fa.AccuracyClass);
                     // The fixed drop is divided by 60 and converted from degrees to radians before
                     // being subtracted from the launch angle.
-                    float aheadOffsetRad = (xTrim / 60f) * Mathf.Deg2Rad;
-                    launchZeroOffset -= aheadOffsetRad;
+                    float fixedDropRad = (fixedDrop / 60f) * Mathf.Deg2Rad;
+                    launchZeroOffset -= fixedDropRad;
                 }
                 else if (zeroMeters > 1f)
                 {
@@ -1887,18 +1887,16 @@ public class AdvanceLaserSightController : MonoBehaviour
                 // is produced.
                 if (distHoriz > 0.5f)
                 {
-                    float dummyTsr;
-                    bool dummyValid;
                     // The bullet is launched along the pitch plus the zero angle, and its height
                     // is read where it reaches the target's horizontal distance.
-                    float calculatedYAtDistHoriz = SimulateFlight(muzzleVel, mass, xDim, airDragMult, effGrav, pitchRad + launchZeroOffset, -launchHeightOverBore, distHoriz, false, out dummyTsr, out dummyValid);
+                    float calculatedYAtDistHoriz = SimulateFlight(muzzleVel, mass, xDim, airDragMult, effGrav, pitchRad + launchZeroOffset, -launchHeightOverBore, distHoriz, false, out _, out _);
 
                     // BH = -((Y_at_horizontal_dist) - height_of_target) / dist
                     float deltaY = calculatedYAtDistHoriz - heightAtTargetHoriz;
                     // Positive when the bullet passes below the target, meaning hold up. For
                     // example, at 300 m level with the bullet 0.9 m low, atan2(0.9, 300) is about
                     // 0.172 degrees, which becomes 3.00 MIL or 10.31 MOA.
-                    elevMoa = Mathf.Atan2(-deltaY, targetDist) * Mathf.Rad2Deg;
+                    elevDeg = Mathf.Atan2(-deltaY, targetDist) * Mathf.Rad2Deg;
                     validHold = true;
                 }
             }
@@ -1919,7 +1917,7 @@ public class AdvanceLaserSightController : MonoBehaviour
             float relativeDrop = curveDropAtTarget - deltaToZero;
 
             // The angle uses the slant range, as the numerical branch does.
-            elevMoa = Mathf.Atan2(-relativeDrop, targetDist) * Mathf.Rad2Deg;
+            elevDeg = Mathf.Atan2(-relativeDrop, targetDist) * Mathf.Rad2Deg;
             validHold = true;
         }
 
@@ -1929,12 +1927,11 @@ public class AdvanceLaserSightController : MonoBehaviour
         }
 
         // The angle here is in degrees and is converted to the display unit below.
-        float elevResult = elevMoa * 1.0f;
         if (UseMilInsteadOfMoa)
         {
-            return elevResult * 17.453293f; // MIL = degrees * 17.453293
+            return elevDeg * 17.453293f; // MIL = degrees * 17.453293
         }
-        return elevResult * 60f; // MOA = degrees * 60
+        return elevDeg * 60f; // MOA = degrees * 60
     }
 
     private float ComputeTransonicRange(float muzzleVel, float mass, float xDim, float airDragMult, out bool validTsr)

@@ -106,7 +106,7 @@ public class ChamberShellInsertEject : FVRInteractiveObject
         public void OnDestroy()
         {
             base.OnDestroy();
-            GM.CurrentSceneSettings.ShotFiredEvent -= new FVRSceneSettings.ShotFired(this.ShotFired);
+            GM.CurrentSceneSettings.ShotFiredEvent -= ShotFired;
         }
 
         private void ShotFired(FVRFireArm firearm)
@@ -131,7 +131,7 @@ public class ChamberShellInsertEject : FVRInteractiveObject
             // Start at the rear point with no pending motion.
             this.m_curZ = this.ChamberPoint_Back.localPosition.z;
             this.m_tarZ = this.m_curZ;
-            GM.CurrentSceneSettings.ShotFiredEvent += new FVRSceneSettings.ShotFired(this.ShotFired);
+            GM.CurrentSceneSettings.ShotFiredEvent += ShotFired;
             // Null when the firearm is not a break-action weapon, which turns off the hinge checks
             // in IsInteractable and FVRUpdate.
             BOWeapon = this.Chamber.Firearm as BreakActionWeapon;
@@ -150,12 +150,11 @@ public class ChamberShellInsertEject : FVRInteractiveObject
             base.UpdateInteraction(hand);
             // Converts the hand position into the firearm's local space and clamps its z to the
             // end points; e.g. points at 0 and 0.3 with the hand at 0.5 give a target of 0.3.
-            float num = Mathf.Clamp(
+            this.m_tarZ = Mathf.Clamp(
                 this.Chamber.Firearm.transform.InverseTransformPoint(hand.Input.Pos).z,
                 ChamberPoint_Back.localPosition.z,
                 ChamberPoint_Forward.localPosition.z
             );
-            this.m_tarZ = num;
         }
 
         public override void EndInteraction(FVRViveHand hand)
@@ -164,13 +163,13 @@ public class ChamberShellInsertEject : FVRInteractiveObject
             // On release, snaps to an end point within 2 × ZThreshold; otherwise the target stays
             // at the last hand z. Example: points 0 and 0.3, ZThreshold 0.02, chamber at 0.03 →
             // 0.03 < 0.04, so it settles at 0.
-            float b = Mathf.Abs(this.m_curZ - this.ChamberPoint_Back.localPosition.z);
-            float num2 = Mathf.Abs(this.m_curZ - this.ChamberPoint_Forward.localPosition.z);
-            if (b < this.ZThreshold * 2f)
+            float distToBack = Mathf.Abs(this.m_curZ - this.ChamberPoint_Back.localPosition.z);
+            float distToForward = Mathf.Abs(this.m_curZ - this.ChamberPoint_Forward.localPosition.z);
+            if (distToBack < this.ZThreshold * 2f)
             {
                 this.m_tarZ = this.ChamberPoint_Back.localPosition.z;
             }
-            else if (num2 < this.ZThreshold * 2f)
+            else if (distToForward < this.ZThreshold * 2f)
             {
                 this.m_tarZ = this.ChamberPoint_Forward.localPosition.z;
             }
@@ -197,24 +196,24 @@ public class ChamberShellInsertEject : FVRInteractiveObject
             {
                 // Moves at 1 unit per second however fast the hand moves, so a 0.3 travel takes
                 // 0.3 s.
-                this.m_curZ = Mathf.MoveTowards(this.m_curZ, this.m_tarZ, Time.deltaTime * 1f);
+                this.m_curZ = Mathf.MoveTowards(this.m_curZ, this.m_tarZ, Time.deltaTime);
                 this.Chamber.transform.localPosition = new Vector3(
                     this.Chamber.transform.localPosition.x,
                     this.Chamber.transform.localPosition.y,
                     this.m_curZ
                 );
-                float b = Mathf.Abs(this.m_curZ - this.ChamberPoint_Back.localPosition.z);
-                float num2 = Mathf.Abs(this.m_curZ - this.ChamberPoint_Forward.localPosition.z);
+                float distToBack = Mathf.Abs(this.m_curZ - this.ChamberPoint_Back.localPosition.z);
+                float distToForward = Mathf.Abs(this.m_curZ - this.ChamberPoint_Forward.localPosition.z);
                 // The previous state is kept so the branches below act once per transition rather
                 // than every frame.
-                CarlGustafShellInsertEject.ChamberSlideState csstate = this.CSState;
+                CarlGustafShellInsertEject.ChamberSlideState prevState = this.CSState;
                 // The rear point is checked first, so if both points lie within ZThreshold of the
                 // chamber it counts as Out.
-                if (b < this.ZThreshold)
+                if (distToBack < this.ZThreshold)
                 {
                     this.CSState = CarlGustafShellInsertEject.ChamberSlideState.Out;
                 }
-                else if (num2 < this.ZThreshold)
+                else if (distToForward < this.ZThreshold)
                 {
                     this.CSState = CarlGustafShellInsertEject.ChamberSlideState.In;
                 }
@@ -224,7 +223,7 @@ public class ChamberShellInsertEject : FVRInteractiveObject
                 }
 
                 // ---------- OUT transition (eject) ----------
-                if (this.CSState == CarlGustafShellInsertEject.ChamberSlideState.Out && csstate != CarlGustafShellInsertEject.ChamberSlideState.Out)
+                if (this.CSState == CarlGustafShellInsertEject.ChamberSlideState.Out && prevState != CarlGustafShellInsertEject.ChamberSlideState.Out)
                 {
                     SM.PlayGenericSound(this.AudEvent_ShellOut, base.transform.position);
 
@@ -253,7 +252,7 @@ public class ChamberShellInsertEject : FVRInteractiveObject
                     }
                 }
                 // ---------- IN transition (load new round from player) ----------
-                else if (this.CSState == CarlGustafShellInsertEject.ChamberSlideState.In && csstate != CarlGustafShellInsertEject.ChamberSlideState.In)
+                else if (this.CSState == CarlGustafShellInsertEject.ChamberSlideState.In && prevState != CarlGustafShellInsertEject.ChamberSlideState.In)
                 {
                     SM.PlayGenericSound(this.AudEvent_ShellIn, base.transform.position);
                 
@@ -320,13 +319,13 @@ public class ChamberShellInsertEject : FVRInteractiveObject
 
                 }
                 // ---------- Start transitions ----------
-                else if (this.CSState == CarlGustafShellInsertEject.ChamberSlideState.Middle && csstate == CarlGustafShellInsertEject.ChamberSlideState.In)
+                else if (this.CSState == CarlGustafShellInsertEject.ChamberSlideState.Middle && prevState == CarlGustafShellInsertEject.ChamberSlideState.In)
                 {
                     // Leaving the front point plays the eject-start sound; leaving the rear point
                     // plays the load-start sound.
                     SM.PlayGenericSound(this.AudEvent_ShellOutStart, base.transform.position);
                 }
-                else if (this.CSState == CarlGustafShellInsertEject.ChamberSlideState.Middle && csstate == CarlGustafShellInsertEject.ChamberSlideState.Out)
+                else if (this.CSState == CarlGustafShellInsertEject.ChamberSlideState.Middle && prevState == CarlGustafShellInsertEject.ChamberSlideState.Out)
                 {
                     SM.PlayGenericSound(this.AudEvent_ShellInStart, base.transform.position);
                 }
